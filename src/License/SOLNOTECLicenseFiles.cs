@@ -263,7 +263,7 @@ namespace SOLNOTEC.License
             // The tag value must be letters only; a missing tag or a missing manifest gives null.
             Match m = Regex.Match(manifest(assembly), @"<\?LICENSE_REQUIRED\[([A-Za-z]+)\]>", RegexOptions.IgnoreCase);
             if (!m.Success) return null;
-            return string.Equals(m.Groups[1].Value, "FALSE", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(m.Groups[1].Value, "TRUE", StringComparison.OrdinalIgnoreCase);
         }
 
         private static string manifest(Assembly b)
