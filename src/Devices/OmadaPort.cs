@@ -180,7 +180,7 @@ namespace SOLNOTEC.Devices
 
         #endregion
 
-        #region PoE control (actual switch writes go through SOLNOTECOmada.writePortSetting)
+        #region PoE control (actual switch writes go through SOLNOTECOmada.setPortPower)
 
         /// <summary>Set the local power state.</summary>
         internal void setPowered(bool value)
@@ -196,18 +196,18 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(String.Format("OmadaPort.setClose: switch = {0}, port = {1}", Device.MAC, Index));
             // Turning power on only asks the owner to write the setting; isOn keeps its current
             // value until setPowered runs again.
-            Device.Owner.writePortSetting(this, true);
+            Device.Owner.setPortPower(this, true);
         }
 
         /// <summary>Turn PoE power off on this port.</summary>
         public override void setOpen()
         {
             onConsole?.Invoke(String.Format("OmadaPort.setOpen: switch = {0}, port = {1}", Device.MAC, Index));
-            Device.Owner.writePortSetting(this, false);
+            Device.Owner.setPortPower(this, false);
         }
 
         /// <summary>Toggle PoE power for this port.</summary>
-        public void setToggle()
+        public override void setToggle()
         {
             onConsole?.Invoke(String.Format("OmadaPort.setToggle: switch = {0}, port = {1}", Device.MAC, Index));
             // The direction is chosen from the locally recorded isOn, so the result depends on
@@ -223,11 +223,11 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>Pulse PoE power off and back on (device reboot).</summary>
-        public bool setCycle()
+        public override bool setCycle()
         {
             onConsole?.Invoke(String.Format("OmadaPort.setCycle: switch = {0}, port = {1}", Device.MAC, Index));
             // The return value is whatever the owner's cyclePort reports.
-            return Device.Owner.cyclePort(this);
+            return Device.Owner.resetPort(this);
         }
 
         #endregion

@@ -635,7 +635,7 @@ namespace SOLNOTEC.Devices
             // raised.
             foreach (OmadaSwitch item in Switches)
             {
-                item.setOnline(false);
+                item.setAvailable(false);
 
                 if (onUpdate != null)
                 {
@@ -1097,14 +1097,14 @@ namespace SOLNOTEC.Devices
                 // When the switch has its own device row, it is updated from that row. Otherwise
                 // only the switchName of its first port row is available.
                 bool deviceChanged = remoteDevices.TryGetValue(item.Key, out remote) ?
-                    device.updateDevice(remote) :
-                    device.updateDevice(OmadaJson.getString(item.Value[0], "switchName", string.Empty));
+                    device.updateFromOperation(remote) :
+                    device.setConfigName(OmadaJson.getString(item.Value[0], "switchName", string.Empty));
 
                 // A switch seen only through its ports has no status of its own. Having port data
                 // is taken as proof that it is online.
                 if (remote == null && !device.isAvailable)
                 {
-                    device.setOnline(true);
+                    device.setAvailable(true);
                     deviceChanged = true;
                 }
 
@@ -1119,7 +1119,7 @@ namespace SOLNOTEC.Devices
 
                 if (maxPort > device.PoePortCount)
                 {
-                    device.setPortCount(maxPort);
+                    device.setPoePortCount(maxPort);
                 }
 
                 // A new switch gets onAdd and no onUpdate in the same pass. Its ports are added
@@ -1164,7 +1164,7 @@ namespace SOLNOTEC.Devices
 
                     // A switch-level change counts as a change for each of its ports, so ports
                     // also get update events when their switch came back online.
-                    bool portChanged = port.update(row) | deviceChanged;
+                    bool portChanged = port.updateFromStatus(row) | deviceChanged;
 
                     if (portCreated)
                     {
@@ -1195,7 +1195,7 @@ namespace SOLNOTEC.Devices
                     continue;
                 }
 
-                staleDevice.setOnline(false);
+                staleDevice.setAvailable(false);
 
                 if (onUpdate != null)
                 {
@@ -1429,7 +1429,7 @@ namespace SOLNOTEC.Devices
                     return;
                 }
 
-                port.setPower(enabled);
+                port.setPowered(enabled);
 
                 if (onUpdate != null)
                 {
