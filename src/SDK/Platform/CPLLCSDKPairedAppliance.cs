@@ -27,6 +27,23 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         private CPLLCSDKDeviceAppliance _entity;
 
+        public CPLLCSDKPairedAppliance(
+            CPLLCSDKPlatform owner,
+            SOLNOTECApplianceDevice device,
+            bool testing = false)
+            : base(owner, device.ID)
+        {
+            Device = device;
+            setDevice(device);
+            Base = this;
+            Entity = this;
+            _module = av.mv(834655853);
+            isTesting = testing;
+            setEntity(new CPLLCSDKDeviceAppliance(Base, getDevice()));
+            disposeWrapper = getEntity().Dispose;
+            getEntity().establishAttributes(ApplyConfigurationItems);
+        }
+
         /// <summary>
         /// Appliance device.
         /// </summary>

@@ -26,6 +26,23 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         private CPLLCSDKDeviceRelay _entity;
 
+        public CPLLCSDKPairedBinarySensor(
+            CPLLCSDKPlatform owner,
+            SOLNOTECRelayDevice sensor,
+            bool testing = false)
+            : base(owner, sensor.ID)
+        {
+            Device = sensor;
+            setSensor(sensor);
+            Base = this;
+            Entity = this;
+            _module = av.mv(834655530);
+            isTesting = testing;
+            setEntity(new CPLLCSDKDeviceRelay(Base, getSensor()));
+            disposeWrapper = getEntity().Dispose;
+            getEntity().establishAttributes(ApplyConfigurationItems);
+        }
+
         /// <summary>
         /// Relay device.
         /// </summary>
