@@ -135,7 +135,7 @@ namespace SOLNOTEC.SDK.Platform
         {
             errors = new ConfigurationItemErrors();
             fields.setValues(values);
-            if ((isLinkStep(action, stepId) || isTcpStep(action, stepId)) && fields.HostKey != null && fields.getString(fields.HostKey).Trim() == string.Empty)
+            if (isLinkStep(action, stepId) && fields.HostKey != null && fields.getString(fields.HostKey).Trim() == string.Empty)
             {
                 errors[fields.HostKey] = "Host is required";
             }
