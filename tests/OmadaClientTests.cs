@@ -85,6 +85,7 @@ namespace SOLNOTEC.Tests
             Assert.Equal(3, rackB.PoePortCount);
             Assert.Equal(new[] { 1, 2, 3 }, rackB.Ports.Select(p => p.Index));
             Assert.Equal(new[] { false, true, true }, rackB.Ports.Select(p => p.isOn));
+            Assert.Equal(new[] { SOLNOTECMoveState.open, SOLNOTECMoveState.closed, SOLNOTECMoveState.closed }, rackB.Ports.Select(p => p.state));
             Assert.Equal("Rack B Port 2", rackB.Ports[1].Name);
             Assert.Equal(7, added.OfType<OmadaPort>().Count());
         }

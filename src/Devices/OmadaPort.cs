@@ -187,7 +187,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(String.Format("OmadaPort.setPowered: switch = {0}, port = {1}, value = {2}, isOn = {3}", Device.MAC, Index, value, isOn));
             isOn = value;
-            state = isOn ? SOLNOTECMoveState.open : SOLNOTECMoveState.closed;
+            state = isOn ? SOLNOTECMoveState.closed : SOLNOTECMoveState.open;
         }
 
         /// <summary>Turn PoE power on for this port.</summary>
