@@ -68,10 +68,10 @@ namespace SOLNOTEC.Tests
         {
             Environment.SetEnvironmentVariable("CRESTRON_HOSTVER", "2.3.4");
             Assert.Equal("2.3.4", SOLNOTECHomeVersion.version());
-            // The second and third numbers are the ones compared: "2.3.4" is 3.4.
-            Assert.True(SOLNOTECHomeVersion.atLeast(3, 4));
-            Assert.True(SOLNOTECHomeVersion.atLeast(2, 9));
-            Assert.False(SOLNOTECHomeVersion.atLeast(3, 5));
+            // The first and second numbers are the ones compared: "2.3.4" is 2.3.
+            Assert.True(SOLNOTECHomeVersion.atLeast(2, 3));
+            Assert.True(SOLNOTECHomeVersion.atLeast(1, 9));
+            Assert.False(SOLNOTECHomeVersion.atLeast(2, 4));
         }
     }
 

@@ -78,8 +78,8 @@ namespace SOLNOTEC.License
                 // allowed call tries again.
                 if (!match.Success) return;
 
-                // The numbers come from the second and third components of the matched text, so
-                // "1.2.3" gives hostMajor 2 and hostMinor 3.
+                // The numbers come from the first and second components of the matched text, so
+                // "1.2.3" gives hostMajor 1 and hostMinor 2.
                 hostMajor = int.Parse(match.Groups[2].Value);
                 hostMinor = int.Parse(match.Groups[3].Value);
                 // Stored after both numbers parse; if int.Parse throws, hostVersion stays empty
@@ -101,7 +101,7 @@ namespace SOLNOTEC.License
                 // Needs the model name, a line break (with or without a carriage return), then
                 // three dot-separated numbers. The names are tried in order and the first match
                 // wins.
-                m = Regex.Match(response ?? String.Empty, Regex.Escape(rev) + "\r?\n(\\d+\\.(\\d+)\\.(\\d+))");
+                m = Regex.Match(response ?? String.Empty, Regex.Escape(rev) + "\r?\n((\\d+)\\.(\\d+)\\.\\d+)");
                 if (m.Success) break;
             }
             return m;
