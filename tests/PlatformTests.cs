@@ -114,9 +114,9 @@ namespace SOLNOTEC.Tests
         public void AppliedSwitchMergesAndStoresItsDisplayedPorts()
         {
             CPLLCSDKPairedListRelays rackA = link("Rack A");
-            rackA.nd.storeSaved(av.mv(834654000), "3");
+            rackA.SavedData.storeSaved(av.mv(834654000), "3");
             rackA.Configuration.ApplyConfiguration(Action.Save, "", null);
-            Assert.Equal("1" + av.mv(834589447) + "3", rackA.nd.getSaved(av.mv(834654000), ""));
+            Assert.Equal("1" + av.mv(834589447) + "3", rackA.SavedData.getSaved(av.mv(834654000), ""));
             Assert.Equal(new[] { "Port 1", "", "Port 3", "" }, rackA.Names);
         }
 

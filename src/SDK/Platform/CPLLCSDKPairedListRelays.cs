@@ -3,7 +3,7 @@
  * names reach the host (Names) only when refreshNames runs, and the relay states (States) each time
  * the UI is updated. With hideUnnamed, a slot without a name is not shown. The host's on, off,
  * toggle and cycle of a slot go to its relay. Applying the configuration keeps the values and
- * raises onApplied; nd keeps the values saved for the device.
+ * raises onApplied; SavedData keeps the values saved for the device.
  */
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -50,14 +50,14 @@ namespace SOLNOTEC.SDK.Platform
             this.hideUnnamed = hideUnnamed;
             Names = (string[])names.Clone();
             States = new bool[number];
-            nd = new CPLLCSDKSavedData(storage, device.ID);
+            SavedData = new CPLLCSDKSavedData(storage, device.ID);
             Settings.hasActions = true;
             Configuration = new DataDrivenConfigurationController(ApplyConfigurationItems);
         }
 
         public string Item { get; }
 
-        public CPLLCSDKSavedData nd { get; }
+        public CPLLCSDKSavedData SavedData { get; }
 
         /// <summary>
         /// Slot names as last shown to the host.

@@ -512,7 +512,7 @@ namespace SOLNOTEC.SDK.Omada.PoE.Platform
             try
             {
                 // A missing saved value reads as empty, which leaves the current set unchanged.
-                string saved = relays.nd.getSaved<string>(av.mv(834654000), string.Empty) ?? string.Empty;
+                string saved = relays.SavedData.getSaved<string>(av.mv(834654000), string.Empty) ?? string.Empty;
                 lock (displayedPorts)
                 {
                     HashSet<int> ports = portsFor(omadaSwitch.ID);
@@ -634,7 +634,7 @@ namespace SOLNOTEC.SDK.Omada.PoE.Platform
             }
 
             // This is stored outside the lock, under the same key that onSwitchApplied reads.
-            relays.nd.storeSaved(av.mv(834654000), selection);
+            relays.SavedData.storeSaved(av.mv(834654000), selection);
         }
     }
 }
