@@ -8,7 +8,6 @@
  * refreshObject, and the switch and port dictionaries under topologyLock. Add, update and offline
  * events are raised outside those locks.
  */
-#pragma warning disable 114, 108
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,13 +33,13 @@ namespace SOLNOTEC.Devices
         /// Set only by Dispose and never cleared. Once set, Link returns false and timer polls
         /// return at once, so a disposed instance cannot be linked again.
         /// </summary>
-        private volatile bool loggedOut;
+        private volatile bool disposed;
         /// <summary>
         /// True once markUnavailable has sent offline events. It stops those events from repeating
         /// on every failed poll, and the next successful topology query uses it to force update
         /// events for everything.
         /// </summary>
-        private volatile bool emptyOutputSent;
+        private volatile bool offlineEventsSent;
         /// <summary>
         /// Makes sure the expired-token rejection error is raised only once per run of failed
         /// polls. It is cleared on link reset and on each accepted token.
@@ -303,7 +302,7 @@ namespace SOLNOTEC.Devices
         /// from readControllerInfo goes into the token body and every API path, the token is needed
         /// for the site list, and the site ID is needed for the topology query. Any failure leaves
         /// the instance offline and raises offline events through markUnavailable in the finally
-        /// block. onBegin and onEnd always come in pairs; the early loggedOut return happens before
+        /// block. onBegin and onEnd always come in pairs; the early disposed return happens before
         /// either one.
         /// </summary>
         private bool performLink(string host, string clientId, string clientSecret, string site, int port)
@@ -313,7 +312,7 @@ namespace SOLNOTEC.Devices
                 onConsole(string.Format("PerformLink host:{0} port:{1}", host, port));
             }
 
-            if (loggedOut)
+            if (disposed)
             {
                 return false;
             }
@@ -442,10 +441,10 @@ namespace SOLNOTEC.Devices
                     return false;
                 }
 
-                // Dispose sets loggedOut before it waits for linkLock. A Dispose called while this
+                // Dispose sets disposed before it waits for linkLock. A Dispose called while this
                 // link was running is caught here, and polling is not started for an instance that
                 // is being torn down.
-                if (loggedOut)
+                if (disposed)
                 {
                     return false;
                 }
@@ -543,7 +542,7 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>
-        /// Sets loggedOut before taking linkLock, so a link in progress stops at its next check and
+        /// Sets disposed before taking linkLock, so a link in progress stops at its next check and
         /// any timer poll returns early. The topology dictionaries are left as they are.
         /// </summary>
         public override void Dispose()
@@ -553,7 +552,7 @@ namespace SOLNOTEC.Devices
                 onConsole("Dispose");
             }
 
-            loggedOut = true;
+            disposed = true;
 
             lock (linkLock)
             {
@@ -569,7 +568,7 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>
-        /// Clears the connection state but keeps the switches, ports and emptyOutputSent. A later
+        /// Clears the connection state but keeps the switches, ports and offlineEventsSent. A later
         /// link reuses the existing objects and raises update events for them, not add events.
         /// </summary>
         private void resetConnection()
@@ -612,24 +611,24 @@ namespace SOLNOTEC.Devices
 
         /// <summary>
         /// Always sets isOnline to false. The per-device offline events go out only once until a
-        /// successful topology query clears emptyOutputSent. Ports are reached through each
+        /// successful topology query clears offlineEventsSent. Ports are reached through each
         /// switch's own Ports list, not through the ports dictionary.
         /// </summary>
         private void markUnavailable()
         {
             if (onConsole != null)
             {
-                onConsole(string.Format("Mark {0} devices offline", emptyOutputSent));
+                onConsole(string.Format("Mark {0} devices offline", offlineEventsSent));
             }
 
             isOnline = false;
 
-            if (emptyOutputSent)
+            if (offlineEventsSent)
             {
                 return;
             }
 
-            emptyOutputSent = true;
+            offlineEventsSent = true;
 
             // Switches is a copied list, so the dictionary lock is not held while events are
             // raised.
@@ -691,7 +690,7 @@ namespace SOLNOTEC.Devices
                 onConsole("Poll timed out");
             }
 
-            if (loggedOut)
+            if (disposed)
             {
                 return;
             }
@@ -703,7 +702,7 @@ namespace SOLNOTEC.Devices
 
             try
             {
-                if (loggedOut || SiteId == string.Empty)
+                if (disposed || SiteId == string.Empty)
                 {
                     return;
                 }
@@ -964,7 +963,7 @@ namespace SOLNOTEC.Devices
             }
             else
             {
-                selected = sites.FirstOrDefault(isConfiguredSite) ?? sites.FirstOrDefault(isDefaultSite);
+                selected = sites.FirstOrDefault(isConfiguredSite) ?? sites.FirstOrDefault(isConfiguredSiteId);
             }
 
             if (selected == null)
@@ -1074,8 +1073,8 @@ namespace SOLNOTEC.Devices
 
             // Both lists arrived, so the offline flag is cleared. If offline events had been sent,
             // every switch and port below gets an update event, so consumers see them come back.
-            bool unavailableChanged = emptyOutputSent;
-            emptyOutputSent = false;
+            bool unavailableChanged = offlineEventsSent;
+            offlineEventsSent = false;
 
             foreach (KeyValuePair<string, List<JObject>> item in activePorts)
             {
@@ -1186,7 +1185,7 @@ namespace SOLNOTEC.Devices
             }
 
             // Switches with no PoE ports in this result are set offline, along with each of their
-            // ports. This repeats on every poll while they stay absent, and emptyOutputSent does
+            // ports. This repeats on every poll while they stay absent, and offlineEventsSent does
             // not suppress it.
             foreach (OmadaSwitch staleDevice in Switches)
             {
@@ -1522,10 +1521,10 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>
-        /// Despite its name, this compares a site's id with the configured Site,
+        /// Compares a site's id with the configured Site,
         /// case-insensitively, so the setting may hold either a site name or a site ID.
         /// </summary>
-        private bool isDefaultSite(JObject row)
+        private bool isConfiguredSiteId(JObject row)
         {
             return string.Equals(OmadaJson.getString(row, "id", string.Empty), Site, StringComparison.OrdinalIgnoreCase);
         }
