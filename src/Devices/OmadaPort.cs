@@ -226,7 +226,7 @@ namespace SOLNOTEC.Devices
         public override bool setCycle()
         {
             onConsole?.Invoke(String.Format("OmadaPort.setCycle: switch = {0}, port = {1}", Device.MAC, Index));
-            // The return value is whatever the owner's cyclePort reports.
+            // The return value is whatever the owner's resetPort reports.
             return Device.Owner.resetPort(this);
         }
 
