@@ -5,7 +5,7 @@
  * full topology query and then starts a timer whose callback repeats that query. Every API call
  * goes through request, which refreshes the token when it has expired and retries once after an
  * auth failure. The shared HTTP session is used only under httpLock, token refresh under
- * refreshObject, and the switch and port dictionaries under topologyLock. Add, update and offline
+ * refreshLock, and the switch and port dictionaries under topologyLock. Add, update and offline
  * events are raised outside those locks.
  */
 using System;
@@ -65,7 +65,7 @@ namespace SOLNOTEC.Devices
         /// Serializes token refresh, so concurrent requests that all find an expired token end up
         /// with one new token instead of several.
         /// </summary>
-        private readonly object refreshObject = new object();
+        private readonly object refreshLock = new object();
         /// <summary>
         /// Held by Link and Dispose for their whole run, and taken by the timer poll with TryEnter.
         /// A poll never overlaps a link, and a poll that fires during a link is skipped.
@@ -829,7 +829,7 @@ namespace SOLNOTEC.Devices
             string accessCode;
             string response;
 
-            lock (refreshObject)
+            lock (refreshLock)
             {
                 if (accessToken != string.Empty &&
                     accessToken != previousToken &&
