@@ -81,11 +81,6 @@ namespace SOLNOTEC.SDK.Platform
             get { lock (paired) return paired.ToList(); }
         }
 
-        protected CPLLCSDKPlatformFields getFields()
-        {
-            return fields;
-        }
-
         protected ConfigurationItemErrors getErrors()
         {
             return errors;

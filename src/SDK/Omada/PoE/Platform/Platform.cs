@@ -150,21 +150,21 @@ namespace SOLNOTEC.SDK.Omada.PoE.Platform
             beginPlatform(false);
 
             // No host is given by default, and the port defaults to 443.
-            getFields().establishIP(string.Empty, 443);
+            Fields.establishIP(string.Empty, 443);
             establishSOLNOTEC();
 
             // The first two fields are read back as user and password in applyConfiguration, and a
             // blank value in either one stops linking.
-            getFields().addString(av.mv(834653230), av.mv(834653210), av.mv(834653194), string.Empty, false, false);
-            getFields().addString(av.mv(834653426), av.mv(834653402), av.mv(834653382), string.Empty, false, false);
+            Fields.addString(av.mv(834653230), av.mv(834653210), av.mv(834653194), string.Empty, false, false);
+            Fields.addString(av.mv(834653426), av.mv(834653402), av.mv(834653382), string.Empty, false, false);
             // The third field is the site, and its default is the same value that link uses when
             // the site is left blank.
-            getFields().addString(av.mv(834653458), av.mv(834653442), av.mv(834653559), av.mv(834653673), false, false);
+            Fields.addString(av.mv(834653458), av.mv(834653442), av.mv(834653559), av.mv(834653673), false, false);
             // Polling uses 60 seconds, with 30 and 3600 as its bounds.
-            getFields().addPollingSeconds(60, 30, 3600, av.mv(834653663));
+            Fields.addPollingSeconds(60, 30, 3600, av.mv(834653663));
             // Errors are tied to the user and password fields, the same keys that
             // applyConfiguration reads.
-            getFields().errorsOn(av.mv(834589507), av.mv(834653230), av.mv(834653426));
+            Fields.errorsOn(av.mv(834589507), av.mv(834653230), av.mv(834653426));
 
             endPlatform();
         }
@@ -201,12 +201,12 @@ namespace SOLNOTEC.SDK.Omada.PoE.Platform
             bool linkStep = isLinkStep(action, stepId) || isTcpStep(action, stepId);
             bool saving = action == DataDrivenConfigurationController.ApplyConfigurationAction.Save && stepId == av.mv(834579170);
 
-            string host = getFields().getString(av.mv(834579156)).Trim();
-            int port = (int)getFields().getLong(av.mv(834579211));
-            string user = getFields().getString(av.mv(834653230)).Trim();
-            string password = getFields().getString(av.mv(834653426)).Trim();
-            string site = getFields().getString(av.mv(834653458)).Trim();
-            int polling = getFields().getPollingSeconds();
+            string host = Fields.getString(av.mv(834579156)).Trim();
+            int port = (int)Fields.getLong(av.mv(834579211));
+            string user = Fields.getString(av.mv(834653230)).Trim();
+            string password = Fields.getString(av.mv(834653426)).Trim();
+            string site = Fields.getString(av.mv(834653458)).Trim();
+            int polling = Fields.getPollingSeconds();
             // The key joins every setting, password included. Changing any one of them makes the
             // key differ from linkedKey and forces a new login check.
             string key = string.Format(
