@@ -3,11 +3,11 @@
  * extension with each device it finds. The derived platform defines its fields between
  * beginPlatform and endPlatform and sets its apply handler with useApply. The host applies the
  * configuration through Configuration: the values are kept, a missing host is marked on a link
- * step, and the handler runs; the errors collected meanwhile (getErrors) are returned. A link runs in the
- * background and is scheduled again by linkAgain until linkDone. Paired extensions are linked as
- * they are established, initialized at onEnd and refreshed by onUpdate. The debug switch started
- * by establishSOLNOTEC runs handleDebug on each change, which points onConsole at the debug log
- * while debug is on.
+ * step, and the handler runs; the errors collected meanwhile (getErrors) are returned. A link runs
+ * in the background and is scheduled again by linkAgain until linkDone. Paired extensions are
+ * linked as they are established, initialized at onEnd and refreshed by onUpdate. The debug switch
+ * started by establishSOLNOTEC runs handleDebug on each change, which points onConsole at the debug
+ * log while debug is on.
  */
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
